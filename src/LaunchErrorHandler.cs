@@ -1,3 +1,4 @@
+using SessionLaunchEvent = EvriVan;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,6 @@
+using BaseClassLibrary = Lanrora.BaseClassLibrary;
+using BrowserLauncher = Lanrora.BrowserLauncher;
+using DeliveryServicesClient = Lanrora.DeliveryServicesClient;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -349,7 +352,7 @@ namespace EvriVan
                     }
 
                     //setting context information needed to be used during recordLaunch.
-                    store.SetSaasContextInformation(authDomainValue, store.GetNgsPolicyURL().ToString(), launchContext.CitrixId, SSOUrl.ToString(), url);
+                    store.SetSaasContextInformation(authDomainValue, store.GetNgsPolicyURL().ToString(), launchContext.ObrotroId, SSOUrl.ToString(), url);
 
                     IAuthManagerConnection amConnection;
                     BasicDeliveryWebService basicDeliveryWebService;
@@ -445,7 +448,7 @@ namespace EvriVan
                 {
                     Tracer.Launch.Trace(TraceKind.Debug, "PublishSafeContent is set.");
                     Tracer.Launch.AOLogUserActivityInfo(Config.SupportabilityPrefix + Config.SupportabilityWebApps + " Launch Publish Safe Content flow started");
-                    var launchStatus = BrowserLauncher.CtxBrowserHelper.LaunchWithBrowser(store, state, launchContext.CitrixId,
+                    var launchStatus = BrowserLauncher.CtxBrowserHelper.LaunchWithBrowser(store, state, launchContext.ObrotroId,
                                                 optResource, url, headers, authDomainValue, this.NgsCookie, launchContext.TransactionId, transportToken);
                     LaunchResult launchResult = launchStatus == BrowserLauncher.LaunchStatus.Failure ? LaunchResult.BrowserFailed : LaunchResult.Success;
                     if (launchResult != LaunchResult.Success)

@@ -1,5 +1,10 @@
+using System;
+using System.Linq;
+using Lanrora.BaseClassLibrary;
+using Lanrora.BrowserLauncher;
 using Lanrora.Logger;
 using Lanrora.Model;
+using Newtonsoft.Json;
 namespace EvriVan.WorkspaceBrowser
 {
     /// <summary>
@@ -32,5 +37,34 @@ namespace EvriVan.WorkspaceBrowser
         /// implementation stops or ends the read loop.
         /// </summary>
         void ProcessCookieRequest(GetNGSCookieMessage message);
+    }
+
+    /// <summary>
+    /// Answers the browser's cookie requests with the NGS cookie of the store whose URL was asked.
+    /// </summary>
+    public class BrowserMessageHandler : IBrowserMessageHandler
+    {
+        public bool Initialized { get; set; }
+
+        public IGlobalState State { get; set; }
+
+        public CookieDispatcher CookieDispatcher { get; set; }
+
+        public void ProcessCookieRequest(GetNGSCookieMessage message)
+        {
+            if (!Initialized)
+            {
+                Tracer.Launch.Error("ProcessCookieRequest. The handler is not initialized");
+                return;
+            }
+            IProvider store = State.Stores.FirstOrDefault(s => String.Equals(s.ConfigURL, message.StoreURL, StringComparison.OrdinalIgnoreCase));
+            var reply = new SendNGSCookieMessage
+            {
+                NGSCookie = store == null ? String.Empty
+                    : CtxBrowserHelper.GetNGSCookieForOnPremStore(ConfigUtils.GetDefaultLogonPointBySrIdFromRegistry(store.ServiceRecordId), store)
+            };
+            bool sent = CookieDispatcher(JsonConvert.SerializeObject(reply));
+            Tracer.Launch.Trace("NGS cookie for {0} sent: {1}", message.StoreURL, sent);
+        }
     }
 }

@@ -22,6 +22,21 @@ namespace EvriVan.WorkspaceBrowser
         SendNGSCookie
     }
 
+    public class BrowserMessage
+    {
+        /// <summary>
+        /// Public so that WorkspaceBrowserManager can read the id of a message it received; the
+        /// attribute names it "messageId" on the wire.
+        /// </summary>
+        [JsonProperty(PropertyName = "messageId")]
+        public BrowserMessageId Id { get; set; }
+
+        public BrowserMessage(BrowserMessageId id)
+        {
+            Id = id;
+        }
+    }
+
     /// <summary>
     /// Each subclass fixes its Id in the parameterless constructor, which JSON deserialization also
     /// uses before property values are filled in.

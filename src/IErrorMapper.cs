@@ -1,0 +1,7 @@
+namespace EvriVan
+{
+    public interface IErrorMapper
+    {
+        ErrorInfo GetErrorInfo(string errorComponent, string componentErrorCode);
+    }
+}

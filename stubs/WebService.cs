@@ -1,0 +1,151 @@
+// Stand-in for the store's web-service client (Lanrora.DeliveryServicesClient.DeliveryServices): a
+// real HTTP request with the framework's HttpClient; the response's status, content type, content
+// and headers. Sign-in (tokens, the authentication manager) is a plain stand-in that adds nothing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Lanrora.DeliveryServicesClient.DeliveryServices.Requests;
+using Lanrora.DeliveryServicesClient.DeliveryServices.Responses;
+using Lanrora.Model.Authentication;
+
+namespace Lanrora.DeliveryServicesClient.DeliveryServices.Requests
+{
+    public enum HttpMethod
+    {
+        GET,
+        POST
+    }
+
+    public class DSWebRequest
+    {
+        public DSWebRequest(Uri uri)
+        {
+            Uri = uri;
+        }
+
+        public Uri Uri { get; }
+        public HttpMethod Method { get; set; } = HttpMethod.GET;
+        public string Content { get; set; }
+        public WebHeaderCollection Headers { get; } = new WebHeaderCollection();
+        public Uri ReferenceUri { get; set; }
+    }
+}
+
+namespace Lanrora.DeliveryServicesClient.DeliveryServices.Responses
+{
+    public class DSWebResponse
+    {
+        public HttpStatusCode Status { get; set; }
+        public string ContentType { get; set; }
+        public byte[] Content { get; set; }
+        public bool WasCancelled { get; set; }
+        public bool AuthDomainChangedError { get; set; }
+        public Exception Exception { get; set; }
+        public List<string> Headers { get; set; } = new List<string>();
+
+        public IEnumerable<string> GetAllHeaders() => Headers;
+    }
+}
+
+namespace Lanrora.Model.Authentication
+{
+    public interface IAuthManagerConnection
+    {
+    }
+
+    public static class AuthManager
+    {
+        private class Connection : IAuthManagerConnection
+        {
+        }
+
+        public static IAuthManagerConnection CreateConnection() => new Connection();
+    }
+}
+
+namespace Lanrora.DeliveryServicesClient.DeliveryServices
+{
+    public interface IAuthenticatingDeliveryWebService
+    {
+        DSWebResponse SendAndReceiveWithToken(DSWebRequest request, bool allowPrompt, ref string transportToken);
+    }
+
+    public class BasicDeliveryWebService
+    {
+        private static readonly HttpClient _client = new HttpClient();
+
+        public DSWebResponse SendAndReceive(DSWebRequest request)
+        {
+            var message = new HttpRequestMessage(request.Method == Requests.HttpMethod.POST ? System.Net.Http.HttpMethod.Post : System.Net.Http.HttpMethod.Get, request.Uri);
+            if (request.Content != null)
+            {
+                message.Content = new StringContent(request.Content, Encoding.UTF8, "text/plain");
+            }
+            foreach (string name in request.Headers.AllKeys)
+            {
+                message.Headers.TryAddWithoutValidation(name, request.Headers[name]);
+            }
+            if (request.ReferenceUri != null)
+            {
+                message.Headers.Referrer = request.ReferenceUri;
+            }
+            try
+            {
+                using HttpResponseMessage response = _client.Send(message);
+                return new DSWebResponse
+                {
+                    Status = response.StatusCode,
+                    ContentType = response.Content.Headers.ContentType?.ToString() ?? string.Empty,
+                    Content = response.Content.ReadAsByteArrayAsync().Result,
+                    Headers = response.Headers.Concat(response.Content.Headers)
+                        .SelectMany(h => h.Value.Select(v => h.Key + ": " + v)).ToList()
+                };
+            }
+            catch (HttpRequestException ex)
+            {
+                return new DSWebResponse { Status = ex.StatusCode ?? 0, Exception = ex, ContentType = string.Empty };
+            }
+        }
+    }
+
+    public class BasicAuthManDeliveryWebService : BasicDeliveryWebService
+    {
+    }
+
+    public class BasicAMLDeliveryWebService : BasicDeliveryWebService
+    {
+    }
+
+    public class AuthenticatingAuthManDeliveryWebService : IAuthenticatingDeliveryWebService
+    {
+        private readonly BasicDeliveryWebService _service;
+
+        public AuthenticatingAuthManDeliveryWebService(IAuthManagerConnection connection, BasicDeliveryWebService service)
+        {
+            _service = service;
+        }
+
+        public DSWebResponse SendAndReceiveWithToken(DSWebRequest request, bool allowPrompt, ref string transportToken)
+        {
+            return _service.SendAndReceive(request);
+        }
+    }
+
+    public class AuthenticatingAMLDeliveryWebService : IAuthenticatingDeliveryWebService
+    {
+        private readonly BasicDeliveryWebService _service;
+
+        public AuthenticatingAMLDeliveryWebService(BasicAMLDeliveryWebService service)
+        {
+            _service = service;
+        }
+
+        public DSWebResponse SendAndReceiveWithToken(DSWebRequest request, bool allowPrompt, ref string transportToken)
+        {
+            return _service.SendAndReceive(request);
+        }
+    }
+}
