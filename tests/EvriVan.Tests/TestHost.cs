@@ -37,6 +37,11 @@ namespace EvriVan.Tests
             evrivan::Microsoft.Win32.Registry.SetValue(key, name, value);
         }
 
+        protected static object GetRegistryValue(string key, string name)
+        {
+            return evrivan::Microsoft.Win32.Registry.GetValue(key, name, null);
+        }
+
         protected Resource Resource(string name) => Store.Resources.Find(r => r.FriendlyName == name);
 
         public virtual void Dispose()
