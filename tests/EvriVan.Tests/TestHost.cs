@@ -15,7 +15,9 @@ namespace EvriVan.Tests
     public abstract class TestHost : IDisposable
     {
         private readonly TextWriter _originalOut = Console.Out;
+        private readonly TextWriter _originalError = Console.Error;
         protected readonly StringWriter Output = new StringWriter();
+        protected readonly StringWriter Log = new StringWriter();
         protected readonly string Folder = Directory.CreateTempSubdirectory("evrivan-test").FullName;
         protected readonly Provider Store;
         protected readonly GlobalState State;
@@ -24,6 +26,7 @@ namespace EvriVan.Tests
         {
             Environment.SetEnvironmentVariable("EVRIVAN_REGISTRY", Path.Combine(Folder, "registry.json"));
             Console.SetOut(Output);
+            Console.SetError(Log);
             Store = Provider.Load(Path.Combine(AppContext.BaseDirectory, "store.json"));
             State = new GlobalState(Store);
         }
@@ -47,6 +50,7 @@ namespace EvriVan.Tests
         public virtual void Dispose()
         {
             Console.SetOut(_originalOut);
+            Console.SetError(_originalError);
             Directory.Delete(Folder, true);
         }
     }
