@@ -1,12 +1,15 @@
 // Stand-in for the store's web-service client (Lanrora.DeliveryServicesClient.DeliveryServices): a
 // real HTTP request with the framework's HttpClient; the response's status, content type, content
-// and headers. Sign-in (tokens, the authentication manager) is a plain stand-in that adds nothing.
+// and headers; an invalid answer reads as WinHTTP's 12152 and a timeout as cancelled. Sign-in (tokens,
+// the authentication manager) is a plain stand-in: it cannot prompt, so a 401 reads as cancelled,
+// and a failure answered from another host than the one asked reads as a changed auth domain.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Lanrora.DeliveryServicesClient.DeliveryServices.Requests;
 using Lanrora.DeliveryServicesClient.DeliveryServices.Responses;
 using Lanrora.Model.Authentication;
@@ -45,6 +48,7 @@ namespace Lanrora.DeliveryServicesClient.DeliveryServices.Responses
         public bool AuthDomainChangedError { get; set; }
         public Exception Exception { get; set; }
         public List<string> Headers { get; set; } = new List<string>();
+        internal string Host { get; set; }
 
         public IEnumerable<string> GetAllHeaders() => Headers;
     }
@@ -100,14 +104,34 @@ namespace Lanrora.DeliveryServicesClient.DeliveryServices
                     Status = response.StatusCode,
                     ContentType = response.Content.Headers.ContentType?.ToString() ?? string.Empty,
                     Content = response.Content.ReadAsByteArrayAsync().Result,
+                    Host = response.RequestMessage?.RequestUri?.Host,
                     Headers = response.Headers.Concat(response.Content.Headers)
                         .SelectMany(h => h.Value.Select(v => h.Key + ": " + v)).ToList()
                 };
             }
             catch (HttpRequestException ex)
             {
-                return new DSWebResponse { Status = ex.StatusCode ?? 0, Exception = ex, ContentType = string.Empty };
+                var status = ex.HttpRequestError == HttpRequestError.InvalidResponse ? (HttpStatusCode)12152 : ex.StatusCode ?? 0;
+                return new DSWebResponse { Status = status, Exception = ex, ContentType = string.Empty };
             }
+            catch (TaskCanceledException ex)
+            {
+                return new DSWebResponse { WasCancelled = true, Exception = ex, ContentType = string.Empty };
+            }
+        }
+
+        /// <summary>
+        /// The plain sign-in of the authenticating services.
+        /// </summary>
+        internal DSWebResponse SendSignedIn(DSWebRequest request)
+        {
+            DSWebResponse response = SendAndReceive(request);
+            if (response.Status != HttpStatusCode.OK)
+            {
+                response.WasCancelled |= response.Status == HttpStatusCode.Unauthorized;
+                response.AuthDomainChangedError = response.Host != null && response.Host != request.Uri.Host;
+            }
+            return response;
         }
     }
 
@@ -130,7 +154,7 @@ namespace Lanrora.DeliveryServicesClient.DeliveryServices
 
         public DSWebResponse SendAndReceiveWithToken(DSWebRequest request, bool allowPrompt, ref string transportToken)
         {
-            return _service.SendAndReceive(request);
+            return _service.SendSignedIn(request);
         }
     }
 
@@ -145,7 +169,7 @@ namespace Lanrora.DeliveryServicesClient.DeliveryServices
 
         public DSWebResponse SendAndReceiveWithToken(DSWebRequest request, bool allowPrompt, ref string transportToken)
         {
-            return _service.SendAndReceive(request);
+            return _service.SendSignedIn(request);
         }
     }
 }
