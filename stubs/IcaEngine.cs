@@ -202,10 +202,6 @@ namespace Lanrora.LaunchUtils.Utils
     }
 }
 
-namespace Lanrora.LaunchUtils
-{
-}
-
 namespace LaunchUtils.Launcher
 {
 }

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using Lanrora.LaunchUtils.Launcher;
 using Lanrora.Logger;
 using Lanrora.Model;
