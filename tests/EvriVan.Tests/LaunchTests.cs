@@ -37,6 +37,14 @@ namespace EvriVan.Tests
             Assert.Contains("Starting Office Desktop", printed);
         }
 
+        [Fact]
+        public void UnknownResourceNameIsReported()
+        {
+            string storeFile = Path.Combine(AppContext.BaseDirectory, "store.json");
+            Assert.Equal((int)LaunchResult.ResourceNotFound, Program.Main(new[] { storeFile, "Solitaire" }));
+            Assert.Contains("no resource named \"Solitaire\"", Log.ToString());
+        }
+
         [Theory]
         [InlineData(ReconnectStatus.Abort, LaunchResult.Undefined)]
         [InlineData(ReconnectStatus.AbortClic, LaunchResult.ClientCancel)]

@@ -48,6 +48,8 @@ namespace EvriVan.Tests
             Assert.Equal(LaunchResult.Success, Program.Launch(Store, State, Resource("Payroll")));
             Assert.DoesNotContain(Lanrora.Resources.CommonResource.LaunchProgressUI_RetrievingICAFile, Output.ToString());
             Assert.NotNull(LastLeaseLaunchTime());
+            Assert.Contains("  Payroll: ", Output.ToString());
+            Assert.Contains("CAS event: PROGRESS ResolvingLease", Log.ToString());
         }
 
         [Fact]
