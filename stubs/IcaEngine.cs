@@ -78,7 +78,6 @@ namespace Lanrora.LaunchUtils.Launcher
 
     internal class IcaFileLauncher : IICALauncher
     {
-        private const int FetchAttempts = 3;
         private static int _lastSessionId;
         private readonly bool _saveOnly;
         private LauncherContext _context;
@@ -93,24 +92,13 @@ namespace Lanrora.LaunchUtils.Launcher
         public string GetICAFileRetryLoop(IICAProvider provider, IcaFetchContext context, ref string transactionId, ref string originalIcaContent)
         {
             transactionId = context.TransactionId;
-            for (int attempt = 1; ; attempt++)
+            if (context.IsLaunchCancelled())
             {
-                if (context.IsLaunchCancelled())
-                {
-                    return string.Empty;
-                }
-                context.UpdateLaunchBox(context.LaunchId, "Fetching the ICA file", (uint)attempt, context.LaunchUrl, true);
-                try
-                {
-                    originalIcaContent = provider.GetICAFile(context.LaunchUrl, context.TransactionId);
-                    return originalIcaContent;
-                }
-                catch (CommsError ce) when (ce.FailureType == ErrorType.ConnectionTimeout && attempt < FetchAttempts)
-                {
-                    Tracer.Launch.Trace("ICA file fetch timed out, attempt " + attempt);
-                    Thread.Sleep(100);
-                }
+                return string.Empty;
             }
+            context.UpdateLaunchBox(context.LaunchId, "Fetching the ICA file", 0, context.LaunchUrl, true);
+            originalIcaContent = provider.GetICAFile(context.LaunchUrl, context.TransactionId);
+            return originalIcaContent;
         }
 
         public void PrepareICA(LauncherContext context)

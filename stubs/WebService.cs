@@ -143,11 +143,14 @@ namespace Lanrora.DeliveryServicesClient.DeliveryServices
     {
     }
 
-    public class AuthenticatingAuthManDeliveryWebService : IAuthenticatingDeliveryWebService
+    /// <summary>
+    /// The authenticating services differ only in their sign-in, which is plain here.
+    /// </summary>
+    public abstract class AuthenticatingDeliveryWebService : IAuthenticatingDeliveryWebService
     {
         private readonly BasicDeliveryWebService _service;
 
-        public AuthenticatingAuthManDeliveryWebService(IAuthManagerConnection connection, BasicDeliveryWebService service)
+        protected AuthenticatingDeliveryWebService(BasicDeliveryWebService service)
         {
             _service = service;
         }
@@ -158,18 +161,19 @@ namespace Lanrora.DeliveryServicesClient.DeliveryServices
         }
     }
 
-    public class AuthenticatingAMLDeliveryWebService : IAuthenticatingDeliveryWebService
+    public class AuthenticatingAuthManDeliveryWebService : AuthenticatingDeliveryWebService
     {
-        private readonly BasicDeliveryWebService _service;
-
-        public AuthenticatingAMLDeliveryWebService(BasicAMLDeliveryWebService service)
+        public AuthenticatingAuthManDeliveryWebService(IAuthManagerConnection connection, BasicDeliveryWebService service)
+            : base(service)
         {
-            _service = service;
         }
+    }
 
-        public DSWebResponse SendAndReceiveWithToken(DSWebRequest request, bool allowPrompt, ref string transportToken)
+    public class AuthenticatingAMLDeliveryWebService : AuthenticatingDeliveryWebService
+    {
+        public AuthenticatingAMLDeliveryWebService(BasicAMLDeliveryWebService service)
+            : base(service)
         {
-            return _service.SendSignedIn(request);
         }
     }
 }
