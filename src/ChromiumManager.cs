@@ -29,7 +29,7 @@ namespace EvriVan {
 
         void StartChromimum() {
             var startInfo = new ProcessStartInfo(_chromiumExePath);
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
             _chromiumRunning = true;
         }
 
@@ -105,6 +105,8 @@ namespace EvriVan {
                 if (_pipeClient.Connect()) {
                     connected = true;
                     InitMessageReaderLoop();
+                } else {
+                    _chromiumRunning = false;
                 }
             }
             return connected;
@@ -124,9 +126,8 @@ namespace EvriVan {
                     if (bytesRead == 0) {
                         OnChromiumClosed();
                     } else {
-                        // The body buffer is sized from the byte count of the header read, not
-                        // from the length value stored in the header.
-                        byte[] message = new byte[bytesRead];
+                        // The body buffer is sized from the length value stored in the header.
+                        byte[] message = new byte[BitConverter.ToInt32(header, 0)];
                         bytesRead = await _pipeClient.ReadAsync(message);
                         if (bytesRead == 0) {
                             OnChromiumClosed();
@@ -137,6 +138,7 @@ namespace EvriVan {
                 }
             } catch (Exception e) {
                 Tracer.Launch.Error(e, "exception caught in ReadMessageAsync");
+                OnChromiumClosed();
             }
         }
 
@@ -163,7 +165,7 @@ namespace EvriVan {
                 // Frame is a 4-byte length in machine byte order followed by the ASCII text; "hi"
                 // gives 02 00 00 00 68 69 on little-endian Windows.
                 byte[] data = BitConverter.GetBytes(m.Length).Concat(m).ToArray();
-                return _pipeClient.Write(data);
+                return _pipeClient != null && _pipeClient.Write(data);
             }
         }
     }

@@ -79,7 +79,7 @@ namespace EvriVan.WorkspaceBrowser
 
         private void StartBrowser()
         {
-            Process browserProc = Process.Start(new ProcessStartInfo(_browserConfig.BrowserExePath,
+            using Process browserProc = Process.Start(new ProcessStartInfo(_browserConfig.BrowserExePath,
                                 _browserConfig.BrowserCmdLineArgs));
             // Recorded before the pipe connects, so ProcessId is set even if the connection then
             // fails.
@@ -153,6 +153,10 @@ namespace EvriVan.WorkspaceBrowser
                     // at any point in time.
                     InitMessageReaderLoop();
                 }
+                else
+                {
+                    _browserRunning = false;
+                }
             }
             return isConnected;
         }
@@ -218,6 +222,7 @@ namespace EvriVan.WorkspaceBrowser
             catch(Exception ex)
             {
                 Tracer.Launch.Error(ex, "exception caught in ReadMessageAsync");
+                OnBrowserClosed();
             }
         }
 
@@ -280,9 +285,9 @@ namespace EvriVan.WorkspaceBrowser
                 // we need to prefix the length of the message in bytes (4 byte count) when
                 // sending messages to chrome browser.
                 byte[] messageInByteswithPrefixLength = BitConverter.GetBytes(messageInBytes.Length).Concat(messageInBytes).ToArray();
-                // Throws if the channel was closed, since _pipeClient is null after
+                // False if the channel was closed, since _pipeClient is null after
                 // OnBrowserClosed.
-                return _pipeClient.Write(messageInByteswithPrefixLength);
+                return _pipeClient != null && _pipeClient.Write(messageInByteswithPrefixLength);
             }
         }
     }
