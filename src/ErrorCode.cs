@@ -106,7 +106,7 @@ public class ErrorCode
         // Only the lookup key is lowercased, so "NoCWA" matches "nocwa" while the returned prefix
         // keeps the caller's casing, giving "NoCWA:PRELAUNCH_ERR-10023". An unknown key throws
         // KeyNotFoundException and a null argument throws NullReferenceException.
-        return result + ":" + _errorCodes[result.ToLower()];
+        return result + ":" + _errorCodes[result.ToLowerInvariant()];
     }
 
 

@@ -21,8 +21,8 @@ namespace EvriVan
         public IProvider Store { get; }
         public IGlobalState State { get; }
         public IResource OptResource { get; }
-        public LaunchProgressUI LaunchProgressUI { get; }
-        public uint LaunchId { get; }
+        public LaunchProgressUI LaunchProgressUI { get; set; }
+        public uint LaunchId { get; set; }
         public string ObrotroId { get; }
     }
 

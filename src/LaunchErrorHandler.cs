@@ -462,6 +462,7 @@ namespace EvriVan
             else if (launchResults.Contains(SessionLaunchEvent.LaunchResult.AlreadyConnected))
             {
                 AppendErrorResult(SessionLaunchEvent.LaunchResult.AlreadyConnected);
+                info.ErrorMessage = string.Format(info.ErrorMessage, optResource?.FriendlyName);
             }
             else if (launchResults.Contains(SessionLaunchEvent.LaunchResult.DesktopUnavailable))
             {
@@ -747,12 +748,12 @@ namespace EvriVan
                     // otherwise no event is sent.
                     if (optResource?.LaunchCancelUrl != null && !string.IsNullOrEmpty(optResource.LaunchCancelUrl.ToString()))
                     {
-                        store.SendCancelOrErrorEventToStorefront(transactionId, optResource.LaunchCancelUrl.ToString(), info.CancellationReason, info.CancellationReasonText);
+                        store?.SendCancelOrErrorEventToStorefront(transactionId, optResource.LaunchCancelUrl.ToString(), info.CancellationReason, info.CancellationReasonText);
                     }
                 }
                 LaunchProgressUI.SetRemedyAndRecommendationForTheError(transactionId, info.Recommendation, info.Remedy);
                 LaunchProgressUI.SetErrorComponentNameAndErrorCodeForTheError(transactionId, info.ErrorComponentName, info.ComponentErrorCode);
-                LaunchProgressUI.NotifyLaunchError(transactionId, info.ErrorMessage, optResource.FriendlyName, info.ErrorTitle, info.ErrorCode, store.ConfigURL);
+                LaunchProgressUI.NotifyLaunchError(transactionId, info.ErrorMessage, optResource.FriendlyName, info.ErrorTitle, info.ErrorCode, store?.ConfigURL);
                 Tracer.Launch.AOLogUserActivityFatal($"{Config.SupportabilityPrefix}{Config.SupportabilityLaunch} Failed to launch resource : {optResource.FriendlyName}. {info.ErrorMessage} ");
             }
             else
@@ -1148,9 +1149,7 @@ namespace EvriVan
                 Tracer.Launch.Error(ex, "Error getting recommendation from libctxerrormapper SDK; falling back to local map");
             }
 
-            // This uses InvariantCulture, while the error screen uses CommonResource.Culture, so
-            // the two can differ in language.
-            string localizedRecommendation = ResolveRecommendation(result, CultureInfo.InvariantCulture);
+            string localizedRecommendation = ResolveRecommendation(result, CommonResource.Culture);
             if (!string.IsNullOrWhiteSpace(localizedRecommendation))
             {
                 return localizedRecommendation;
@@ -1158,7 +1157,7 @@ namespace EvriVan
 
             // This is the last fallback: the LaunchFailed recommendation. It is empty only if that
             // resource is missing too.
-            return ResolveRecommendation(SessionLaunchEvent.LaunchResult.LaunchFailed, CultureInfo.InvariantCulture);
+            return ResolveRecommendation(SessionLaunchEvent.LaunchResult.LaunchFailed, CommonResource.Culture);
         }
 
         public SessionLaunchEvent.LaunchResult GetCCMExceptiontoLaunchResult(string transactionId, CCMErrorException exception)

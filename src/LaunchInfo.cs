@@ -243,7 +243,9 @@ namespace EvriVan
             { 
                 return LaunchResult.ResourceNotFound;
             }
-            return DoLaunch(store, state, launchContext, optResource, launchProgressUI, launchId, launchHelper, clInfo, iconPath);
+            var mode = new LaunchMode(Analytics.CtxAnalytics.GetAnalytics(), launchHelper, LaunchProgressUI.CreateAndShow, LaunchProgressUI.UpdateLaunchBox, LaunchProgressUI.CloseLaunchBox,
+                LaunchProgressUI.NotifyLaunchError, LaunchProgressUI.SetLaunchErrorCode, LaunchProgressUI.AddBreadCrumbForLaunch, LaunchProgressUI.CancelLaunch);
+            return DoLaunch(store, state, mode, launchContext, null, s => { }, optResource, launchProgressUI, launchId, launchHelper, clInfo, iconPath, storeBrowseCmd);
         }
 
         // Launch Info is got updated with ReconnectInfo to use that in the launch flow
@@ -379,7 +381,7 @@ namespace EvriVan
                     {
                         string contentType = response.ContentType.ToString();
                         headers = response.GetAllHeaders();
-                        if (store.IsCloudAccount().Value)
+                        if (store.IsCloudAccount() == true)
                         {
                             this.NgsCookie = CookieHandler.ExtractNgsCookie(headers);
                         }

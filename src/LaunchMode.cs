@@ -441,8 +441,7 @@ namespace EvriVan
             else
             {
                 // This branch runs when the prompt is off or the store is not a cloud store, and
-                // then reconnection goes first. A Passthrough result does not set shouldReturn, so
-                // it is overwritten by the launch result below.
+                // then reconnection goes first.
                 var shouldReturn = false;
                 result = ReconnectAppOrDesktop(launchArgs, icaFileContents,sessionLaunchEvent, 
                     casSessionLaunchAnalyticsProperties, out shouldReturn);
@@ -505,9 +504,8 @@ namespace EvriVan
         /// <param name="launchId"></param>
         private void UpdateLaunchBoxForResource(uint launchId, string resourceName, ResourceType resourceType, bool isCancelButtonEnabled = true)
         {
-            string title = CommonResource.LaunchProgressUI_Starting;
-            // The same resource string serves as both the title and the format for the body, so
-            // the title keeps its raw placeholder.
+            // The same resource string serves as both the title and the format for the body.
+            string title = string.Format(CommonResource.LaunchProgressUI_Starting, resourceName);
             string body = string.Format(CommonResource.LaunchProgressUI_Starting, resourceName);
             this.UpdateLaunchBox(launchId, title, 0, body, isCancelButtonEnabled);
         } 
@@ -563,9 +561,11 @@ namespace EvriVan
                     {
                         LaunchProgressUI.UpdateLaunchBox(launchBoxId, launchArgs.ResourceName, 0, String.Format(CommonResource.LaunchProgressUI_ReLaunchingICASession_Reattempt, retryCount, maxRetryCount), true);
                     }
-                    // This calls LaunchViaICAFile recursively with the captured launchArgs. The
-                    // original clLaunchArgs is not passed on, so a relaunch never gets CL fallback
-                    // arguments.
+                    // This calls LaunchViaICAFile recursively with the captured launchArgs, pointed
+                    // at the new launch box. The original clLaunchArgs is not passed on, so a
+                    // relaunch never gets CL fallback arguments.
+                    launchArgs.BaseLaunchArgs.LaunchProgressUI = launchProgressUI;
+                    launchArgs.BaseLaunchArgs.LaunchId = launchBoxId;
                     LaunchViaICAFile(launchArgs);
                 }
             }
@@ -701,14 +701,15 @@ namespace EvriVan
             if (launchArgs.IcaReconnectAction != null)
             {
                 // The app name from the ICA content is checked against the passthrough helper.
-                // Passthrough is recorded as the result but does not skip the reconnect action
-                // below, and an Abort can overwrite it.
+                // Passthrough ends the launch before the reconnect action.
                 var app = LaunchUtility.GetInternalNameFromICAFileContent(icacontent);
                 if(!launchArgs.BaseLaunchArgs.State.PassthroughHelper.IsAppLaunchAllowed(app))
                 {
                     string exceptionMessage = string.Format("Connection to {0} has been aborted because it is a connection to the current session.", app);
                     Tracer.Launch.Trace(exceptionMessage);
                     result = LaunchResult.Passthrough;
+                    shouldReturn = true;
+                    return result;
                 }
                 if (!launchArgs.LaunchContext.Vprefer)
                 {
@@ -743,6 +744,7 @@ namespace EvriVan
                     else if (status == ReconnectStatus.AbortButTreatedAsSuccess)
                     {
                         Tracer.Launch.Trace("Reconnect found app. abort launch but treat as success");
+                        shouldReturn = true;
                         result = LaunchResult.Success;
                     }
 

@@ -53,6 +53,13 @@ namespace EvriVan.Tests
         }
 
         [Fact]
+        public void WithoutStoreTheToastStillShowsTheError()
+        {
+            Handler.DisplayLaunchError(new List<LaunchResult> { LaunchResult.AppRemoved }, NewTransaction(), Resource("CAD Studio"), null);
+            Assert.Contains("AppRemoved:PRELAUNCH_ERR-10005", Output.ToString());
+        }
+
+        [Fact]
         public void CombinedResultsShowTheFirstInPriorityOrder()
         {
             Assert.Contains("ServerLicensingError:PRELAUNCH_ERR-10009", Display(NewTransaction(), LaunchResult.AppRemoved, LaunchResult.ServerLicensingError));

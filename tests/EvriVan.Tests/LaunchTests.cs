@@ -63,6 +63,19 @@ namespace EvriVan.Tests
             Assert.Equal("Notepad", app);
             bool flagCleared = status == ReconnectStatus.AbortClic || status == ReconnectStatus.Error;
             Assert.Equal(!flagCleared, LaunchUtility.ReconnectionInProgress);
+            Assert.Equal(status == ReconnectStatus.Error, Log.ToString().Contains("Ica file handover to the engine"));
+        }
+
+        [Fact]
+        public void ShortDoLaunchRunsTheIcaLaunch()
+        {
+            var resource = Resource("Notepad");
+            var context = new LaunchContext { TransactionId = Guid.NewGuid().ToString(), ObrotroId = resource.RID };
+            var ui = new LaunchProgressUI(null);
+            uint launchId = ui.Show(context.TransactionId, string.Empty, resource.FriendlyName);
+            var info = new IcaLaunchInfo { Id = resource.RID, DisplayName = resource.FriendlyName };
+            Assert.Equal(LaunchResult.Success, info.DoLaunch(Store, State, context, resource, ui, launchId, new LaunchHelper()));
+            Assert.Contains("Ica file handover to the engine", Log.ToString());
         }
 
         [Fact]
