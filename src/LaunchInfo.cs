@@ -243,9 +243,7 @@ namespace EvriVan
             { 
                 return LaunchResult.ResourceNotFound;
             }
-            var mode = new LaunchMode(Analytics.CtxAnalytics.GetAnalytics(), launchHelper, LaunchProgressUI.CreateAndShow, LaunchProgressUI.UpdateLaunchBox, LaunchProgressUI.CloseLaunchBox,
-                LaunchProgressUI.NotifyLaunchError, LaunchProgressUI.SetLaunchErrorCode, LaunchProgressUI.AddBreadCrumbForLaunch, LaunchProgressUI.CancelLaunch);
-            return DoLaunch(store, state, mode, launchContext, null, s => { }, optResource, launchProgressUI, launchId, launchHelper, clInfo, iconPath, storeBrowseCmd);
+            return DoLaunch(store, state, Program.NewLaunchMode(launchHelper), launchContext, null, s => { }, optResource, launchProgressUI, launchId, launchHelper, clInfo, iconPath, storeBrowseCmd);
         }
 
         // Launch Info is got updated with ReconnectInfo to use that in the launch flow

@@ -76,10 +76,7 @@ namespace EvriVan
         {
             var launchContext = new LaunchContext { TransactionId = Guid.NewGuid().ToString(), ObrotroId = resource.RID };
             var launchHelper = new LaunchHelper();
-            var launchMode = new LaunchMode(CtxAnalytics.GetAnalytics(), launchHelper,
-                LaunchProgressUI.CreateAndShow, LaunchProgressUI.UpdateLaunchBox, LaunchProgressUI.CloseLaunchBox,
-                LaunchProgressUI.NotifyLaunchError, LaunchProgressUI.SetLaunchErrorCode, LaunchProgressUI.AddBreadCrumbForLaunch,
-                LaunchProgressUI.CancelLaunch);
+            LaunchMode launchMode = NewLaunchMode(launchHelper);
 
             LaunchInfo launchInfo;
             ICLInfo clInfo = null;
@@ -113,6 +110,17 @@ namespace EvriVan
                 AnalyticsEventSender.Instance.SendLaunchFailureEventsToCAS(launchResults, store, launchContext, resource);
             }
             return result;
+        }
+
+        /// <summary>
+        /// A launch mode whose callbacks are the launch progress view's.
+        /// </summary>
+        internal static LaunchMode NewLaunchMode(LaunchHelper launchHelper)
+        {
+            return new LaunchMode(CtxAnalytics.GetAnalytics(), launchHelper,
+                LaunchProgressUI.CreateAndShow, LaunchProgressUI.UpdateLaunchBox, LaunchProgressUI.CloseLaunchBox,
+                LaunchProgressUI.NotifyLaunchError, LaunchProgressUI.SetLaunchErrorCode, LaunchProgressUI.AddBreadCrumbForLaunch,
+                LaunchProgressUI.CancelLaunch);
         }
 
         private static void OnConnectionLeaseExpired(IProvider store)
