@@ -170,7 +170,7 @@ namespace EvriVan
 
                         //Connection Leasing Properties
                         sessionLaunchEvent.SetConnectionLeasingProperties(launchPOIProperties,
-                            store.IsCloudAccount().HasValue && store.IsCloudAccount().Value ? bool.TrueString : bool.FalseString,
+                            store.IsCloudAccount() == true ? bool.TrueString : bool.FalseString,
                             store.GetConnectionLeaseEnabled(),
                             ConfigUtils.IsConnectionLeaseFolderForStoreAndUserPresent(
                                 store.StoreGuid,

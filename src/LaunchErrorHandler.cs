@@ -1107,7 +1107,7 @@ namespace EvriVan
             {
                 // Returns an empty string when there is no entry, and null if null was stored. The
                 // callers test with IsNullOrEmpty, which covers both.
-                return transactionIdCommsErrorCodeMap[transactionId]?.ToString();
+                return transactionIdCommsErrorCodeMap[transactionId];
             }
 
             return string.Empty;

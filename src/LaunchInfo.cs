@@ -107,7 +107,7 @@ namespace EvriVan
             
             try
             {
-                string pipeName = string.Concat(QuickDesktopLaunchPipeName, "/", serviceRecordId.ToString(), "/", resourceName);
+                string pipeName = string.Concat(QuickDesktopLaunchPipeName, "/", serviceRecordId, "/", resourceName);
                 namedPipeClientStream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly, System.Security.Principal.TokenImpersonationLevel.Identification, HandleInheritability.None);
                 namedPipeClientStream.Connect(100);
                 return namedPipeClientStream.IsConnected;
@@ -127,18 +127,16 @@ namespace EvriVan
         
         public virtual bool CheckSchemaForUri(string url)
         {
-            bool flag = false;
             if (Uri.TryCreate(url.Trim(), UriKind.Absolute, out Uri uri))
             {
                 if (uri.Scheme == "http" || uri.Scheme == "https")
                 {
-                    flag = true;
-                    return flag;
+                    return true;
                 }
 
             }
             Tracer.Launch.Trace(TraceKind.Debug, "URL is not http or https");
-            return flag;
+            return false;
         }
 
         public virtual LaunchResult CheckForMissingSoftware()
@@ -352,7 +350,7 @@ namespace EvriVan
                     }
 
                     //setting context information needed to be used during recordLaunch.
-                    store.SetSaasContextInformation(authDomainValue, store.GetNgsPolicyURL().ToString(), launchContext.ObrotroId, SSOUrl.ToString(), url);
+                    store.SetSaasContextInformation(authDomainValue, store.GetNgsPolicyURL().ToString(), launchContext.ObrotroId, SSOUrl, url);
 
                     IAuthManagerConnection amConnection;
                     BasicDeliveryWebService basicDeliveryWebService;
@@ -409,7 +407,7 @@ namespace EvriVan
                             launchResult = LaunchResult.DomainChanged;
                         }
                         else if (response.Exception != null && (response.Exception.HResult & 0xFFFF) == 500
-                            || response.Status == (HttpStatusCode)12152) // 12152
+                            || response.Status == (HttpStatusCode)12152)
                         {
                             Tracer.Launch.Trace(TraceKind.Info, "WinHTTP invalid server response error occurred while connecting to store " + response.Status.ToString());
                             Tracer.Launch.AOLogUserActivityError(Config.SupportabilityPrefix + Config.SupportabilityWebApps + " Launch failed due to WinHTTP invalid server response (12152)");

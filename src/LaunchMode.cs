@@ -366,7 +366,7 @@ namespace EvriVan
 
                 Tracer.Launch.CallCompletedWithError(e, "Failed to get ICA file");
                 String strIcaFileCreationError = $"Failed to get ICA file with Exception : {e}";
-                AnalyticsEventSender.Instance.SendLaunchFailureEventsToGA(null, e.Message.ToString());
+                AnalyticsEventSender.Instance.SendLaunchFailureEventsToGA(null, e.Message);
                 LaunchUtility.logIcaError(strIcaFileCreationError);
                 return result;
             }
@@ -430,9 +430,8 @@ namespace EvriVan
 
                 // In this branch shouldReturn is ignored, so Abort and AbortClic from reconnection
                 // do not stop the launch, which has already been handed over.
-                var shouldReturn = false;
                 var reconnectResult = ReconnectAppOrDesktop(launchArgs, icaFileContents,sessionLaunchEvent, 
-                    casSessionLaunchAnalyticsProperties, out shouldReturn);
+                    casSessionLaunchAnalyticsProperties, out var shouldReturn);
                 if (reconnectResult != LaunchResult.Success)
                 {
                     Tracer.Launch.Trace($"Reconnection failed with the error:{reconnectResult.ToString()}");
@@ -442,9 +441,8 @@ namespace EvriVan
             {
                 // This branch runs when the prompt is off or the store is not a cloud store, and
                 // then reconnection goes first.
-                var shouldReturn = false;
                 result = ReconnectAppOrDesktop(launchArgs, icaFileContents,sessionLaunchEvent, 
-                    casSessionLaunchAnalyticsProperties, out shouldReturn);
+                    casSessionLaunchAnalyticsProperties, out var shouldReturn);
                 if (shouldReturn)
                 {
                     return result;
@@ -488,14 +486,12 @@ namespace EvriVan
         /// </summary>
         public LaunchResult ReconnectToWorkspaceOnCLExpired(IProvider store, Action<IProvider> postCLExpired)
         {
-            var result = LaunchResult.Undefined;
-
             if (!store.IsLoggedOnToAuthService(store.GetTokenServiceUrl()))
             {
                 postCLExpired(store);
             }
 
-            return result;
+            return LaunchResult.Undefined;
         }
         
         /// <summary>
@@ -545,9 +541,7 @@ namespace EvriVan
 
                 using (LaunchProgressUI launchProgressUI = new LaunchProgressUI(""))
                 {
-                    uint  launchBoxId = 0;
-
-                    launchBoxId = launchProgressUI.Show(launchArgs.LaunchContext.TransactionId, "", launchArgs.ResourceName);
+                    uint launchBoxId = launchProgressUI.Show(launchArgs.LaunchContext.TransactionId, "", launchArgs.ResourceName);
                     // The last attempt (retryCount equal to the maximum) passes 0 to
                     // SetSSPErrorMsg, and every earlier attempt passes 1.
                     int fallbackSuccess = retryCount == maxRetryCount ? 0 : 1;
@@ -587,11 +581,10 @@ namespace EvriVan
                     if (Config.AADSSOEnabled)
                     {
                         //Check if ICa file for AADSSO case exists
-                        string aadSsoIcaFilePath = string.Empty;
                         // A path stored in the registry replaces both the fetched ICA content and
                         // the file location. It is read on every launch while AAD SSO is on, not
                         // only for Azure AD logons.
-                        aadSsoIcaFilePath = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\Obrotro\Lanrora\", "AadSso_IcaFile", null);
+                        string aadSsoIcaFilePath = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\Obrotro\Lanrora\", "AadSso_IcaFile", null);
                         if (!string.IsNullOrEmpty(aadSsoIcaFilePath))
                         {
                             fileLocation = Path.GetDirectoryName(aadSsoIcaFilePath);

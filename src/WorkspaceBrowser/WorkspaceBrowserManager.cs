@@ -132,9 +132,7 @@ namespace EvriVan.WorkspaceBrowser
             // is returned.
             if (!_browserRunning)
             {
-                {
-                    StartBrowser();
-                }
+                StartBrowser();
                 // Must be set before Connect, which waits up to 60 seconds for the host started by
                 // the browser.
                 _pipeClient.SetConnectTimeOut(ConnectionTimeoutSecs);
@@ -202,7 +200,7 @@ namespace EvriVan.WorkspaceBrowser
                     if (msgLength < 0 || msgLength > MaxMessageLengthBytes)
                     {
                         // the stream can no longer be framed, so close the channel
-                        Tracer.Launch.Error("ReadMessageAsync. Invalid message length {0}", new object[] { msgLength });
+                        Tracer.Launch.Error("ReadMessageAsync. Invalid message length {0}", msgLength);
                         OnBrowserClosed();
                         continue;
                     }
@@ -229,7 +227,7 @@ namespace EvriVan.WorkspaceBrowser
         private void OnMessageReceived(byte[] messageInBytes)
         {
             string messageText = Encoding.UTF8.GetString(messageInBytes);
-            Tracer.Launch.Trace("Message Received from browser {0}", new object[] { messageText });
+            Tracer.Launch.Trace("Message Received from browser {0}", messageText);
 
             // First pass reads only the common fields to get Id; the second pass below reads the
             // full subtype.
@@ -248,7 +246,7 @@ namespace EvriVan.WorkspaceBrowser
                 // only logged.
                 default:
                     {
-                        Tracer.Launch.Error("OnMessageReceived. Received unknown message ID {0}", new object[] { baseMessage.Id });
+                        Tracer.Launch.Error("OnMessageReceived. Received unknown message ID {0}", baseMessage.Id);
                         break;
                     }
             }
