@@ -25,12 +25,12 @@ namespace EvriVan
             this.DisplayName = displayName;
 
             // The parse ignores case. On failure, Preference holds the enum's default value.
-            Boolean isSucceeded = Enum.TryParse(leasePreference, true, out LaunchPreference enumType);
-            this.Preference = enumType;
+            Boolean isParsed = Enum.TryParse(leasePreference, true, out LaunchPreference preference);
+            this.Preference = preference;
 
             if (this.LeaseSupported)
             {
-                if (String.IsNullOrWhiteSpace(resourceKey) || !isSucceeded)
+                if (String.IsNullOrWhiteSpace(resourceKey) || !isParsed)
                 {
                     this.LeaseSupported = false;
                 }

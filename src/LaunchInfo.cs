@@ -454,9 +454,9 @@ namespace EvriVan
                         SendCASEvent(store, launchResult, launchContext.TransactionId, optResource.FriendlyName, "Failure");
                         return launchResult;
                     }
-                    if (store is DeliveryServicesClient.Provider store1)
+                    if (store is DeliveryServicesClient.Provider provider)
                     {
-                        store1.SendRecordLaunchUrlToServer(optResource, launchContext.TransactionId);
+                        provider.SendRecordLaunchUrlToServer(optResource, launchContext.TransactionId);
                     }
                     if (Config.IsLaunchCEBFromWSUIEnabled)
                     {
@@ -471,9 +471,9 @@ namespace EvriVan
                                     IResource resource = state.Resources.FirstOrDefault(r => r.RID.Contains(optResource.CitrixBrowserResourceID));
                                     if (resource != null)
                                     {
-                                        if (store is DeliveryServicesClient.Provider store2)
+                                        if (store is DeliveryServicesClient.Provider browserResourceProvider)
                                         {
-                                            store2.SendRecordLaunchUrlToServer(resource, launchContext.TransactionId);
+                                            browserResourceProvider.SendRecordLaunchUrlToServer(resource, launchContext.TransactionId);
                                         }
                                     }
                                     else
@@ -538,30 +538,30 @@ namespace EvriVan
             Analytics.CtxAnalytics analytics = Analytics.CtxAnalytics.GetAnalytics();
             var shouldUploadAnalyticEvent = store.GetAnalyticsStoreURL() != null;
             AnalyticsEventService analyticsEventService = new AnalyticsEventService(analytics, store.ConfigURL, store.ServiceRecordId, store.UserName, shouldUploadAnalyticEvent);
-            CASEventCode caseEventCode;
+            CASEventCode casEventCode;
             switch (launchResult)
             {
                 case LaunchResult.Success:
-                    caseEventCode = CASEventCode.SaaSLaunchSuccess;
+                    casEventCode = CASEventCode.SaaSLaunchSuccess;
                     break;
                 case LaunchResult.BrowserFailed:
                 case LaunchResult.ContentSSOFailed:
                 case LaunchResult.ContentLaunchError:
                 case LaunchResult.WinhttpInvalidServerResponse:
-                    caseEventCode = CASEventCode.SaaSLaunchFailure;
+                    casEventCode = CASEventCode.SaaSLaunchFailure;
                     break;
                 case LaunchResult.InsufficientSecureBrowserRights:
                 case LaunchResult.DomainChanged:
                 case LaunchResult.UrlEncodingFailed:
-                    caseEventCode = CASEventCode.SaaSLaunchAppSpecificFailure;
+                    casEventCode = CASEventCode.SaaSLaunchAppSpecificFailure;
                     break;
                 default:
-                    caseEventCode = CASEventCode.UnrecognizedEvent;
+                    casEventCode = CASEventCode.UnrecognizedEvent;
                     break;
             }
-            if (caseEventCode != CASEventCode.UnrecognizedEvent)
+            if (casEventCode != CASEventCode.UnrecognizedEvent)
             {
-                analyticsEventService.SendAnalyticsEvent(caseEventCode, store.UserName, transactionId, saasAppName, statusString);
+                analyticsEventService.SendAnalyticsEvent(casEventCode, store.UserName, transactionId, saasAppName, statusString);
             }
         }
 
@@ -603,12 +603,12 @@ namespace EvriVan
             return result;
         }
 
-        private static System.Text.Encoding GetEncodingFromContentType(string _strToParse)
+        private static System.Text.Encoding GetEncodingFromContentType(string contentType)
         {
             var encoding = System.Text.Encoding.UTF8;
-            foreach (var strInstance in _strToParse.Split(';'))
+            foreach (var parameter in contentType.Split(';'))
             {
-                var keyValue = strInstance.Split('=');
+                var keyValue = parameter.Split('=');
                 if (keyValue.Length == 2 && keyValue[0].Trim().ToLowerInvariant() == "charset")
                 {
                     encoding = System.Text.Encoding.GetEncoding(keyValue[1].Trim());

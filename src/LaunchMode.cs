@@ -94,13 +94,13 @@ namespace EvriVan
                 +$"ClSyncFolder:{clLaunchArgs["CL_CLSYNCFOLDER"]}");         
             try
             {
-                long CLSessionId = default(long);
+                long clSessionId = default(long);
                 // A telemetry launch skips the progress UI, the cancel check and all analytics
                 // events. It only stamps its own registry time and starts the CL file.
                 if (clLaunchArgs.ContainsKey("CL_TELEMETRY_LAUNCH"))
                 {
                     Registry.SetValue(@"HKEY_CURRENT_USER\Software\Obrotro\Lanrora\Sites\" + launchArgs.Store.ID, "LastTelemetryLaunchTriggeredTime", DateTime.Now.ToString());
-                    clLauncher.LaunchViaCLFile(clLaunchArgs, ref CLSessionId);
+                    clLauncher.LaunchViaCLFile(clLaunchArgs, ref clSessionId);
                     Tracer.ConnectionLeasing.Trace($"{transactionId}:Successfully initiated Telemetry Launch");
                 }
                 else
@@ -109,7 +109,7 @@ namespace EvriVan
                     Tracer.Launch.Trace($"Is store CAS enabled: {isCASEnabled}");
 
                     var sessionLaunchEvent = new SessionLaunchEvent(_ctxAnalytics, launchArgs.Store.ConfigURL, launchArgs.Store.ServiceRecordId, launchArgs.Store.UserName, isCASEnabled);
-                    var isUserEnumerationIsSelectedRes = false;
+                    var triggeredFromPersistentICAHandler = false;
                     var cwaHelper = new CWAHelper();
                     var casSessionLaunchAnalyticsProperties = new SessionLaunchAnalyticsProperties
                     {
@@ -119,7 +119,7 @@ namespace EvriVan
                         ResourceName = clLaunchArgs.ContainsKey("CL_DISPLAYNAME") ? clLaunchArgs["CL_DISPLAYNAME"] : "Not Available",
                         CwaVersion = cwaHelper.GetAppVersionForWindows(),
                         WindowsVersion = cwaHelper.GetOSTypeForWindows(),
-                        LaunchedFromPersistentICAHandler = clLaunchArgs.ContainsKey("CL_TRIGGERFROMPERSISTENTICAHANDLER") && Boolean.TryParse(clLaunchArgs["CL_TRIGGERFROMPERSISTENTICAHANDLER"], out isUserEnumerationIsSelectedRes) ? isUserEnumerationIsSelectedRes : false
+                        LaunchedFromPersistentICAHandler = clLaunchArgs.ContainsKey("CL_TRIGGERFROMPERSISTENTICAHANDLER") && Boolean.TryParse(clLaunchArgs["CL_TRIGGERFROMPERSISTENTICAHANDLER"], out triggeredFromPersistentICAHandler) ? triggeredFromPersistentICAHandler : false
                     };
                     var userInfo = launchArgs.Store.GetUserInfo(false);
                     if (userInfo != null)
@@ -157,11 +157,11 @@ namespace EvriVan
                     uint launchId = HandleProgressUI(clLaunchArgs["CL_DISPLAYNAME"], launchArgs.LaunchId);
                     clLaunchArgs["CL_LAUNCHBOXID"] = launchId.ToString();
 
-                    // LaunchViaCLFile fills CLSessionId by ref. It has to run before
+                    // LaunchViaCLFile fills clSessionId by ref. It has to run before
                     // SetCLSessionId so the progress handler registered under launchId learns the
                     // real session.
-                    clLauncher.LaunchViaCLFile(clLaunchArgs, ref CLSessionId);
-                    ProgressUIHandler.SetCLSessionId(launchId, CLSessionId);
+                    clLauncher.LaunchViaCLFile(clLaunchArgs, ref clSessionId);
+                    ProgressUIHandler.SetCLSessionId(launchId, clSessionId);
 
                     // Worksapce Control may miss the focus. Grant rights explicitly            
                     Lanrora.LaunchUtils.Utils.LaunchUtility.AllowSetForegroundWindowToWfcrun32();
@@ -180,7 +180,7 @@ namespace EvriVan
                     
                     // A session id of 0 means the launcher reported no CL session, so no start
                     // event is sent. The method still returns Success.
-                    if (CLSessionId != 0)
+                    if (clSessionId != 0)
                     {
                         var isCASPOIStatusEventSent = sessionLaunchEvent.SendSessionLaunchPOIStatusCasEvent(casSessionLaunchAnalyticsProperties);
                         Tracer.Launch.Trace($"Connection lease launch start event for transactionId: {transactionId} sent to Obrotro Analytics Service" +
@@ -799,10 +799,10 @@ namespace EvriVan
 
             // The session is launched before the token is known so its id can key the handler.
             // When the ICA file is only saved, the id stays 0.
-            int CCMSessionId = 0;
+            int ccmSessionId = 0;
             if (!isIcaFileTobeSaved)
             {
-                CCMSessionId = launcher.Launch(launchedFrom, transactionId, null);
+                ccmSessionId = launcher.Launch(launchedFrom, transactionId, null);
             }
 
             string accessToken = string.Empty;
@@ -841,7 +841,7 @@ namespace EvriVan
             // The token and nonce are captured by value at this point, and the CCM AADSSO event
             // for this session delivers them later.
             handler.OnAADSSOEvent += (sender, e) => LaunchUtils.CCM.CCM.HandleAADSSOnEvent(sender, e, transactionId, accessToken, aadNonce);
-            Lanrora.BaseClassLibrary.AADSSO.CcmLaunchHandler.Add(CCMSessionId, handler);
+            Lanrora.BaseClassLibrary.AADSSO.CcmLaunchHandler.Add(ccmSessionId, handler);
 
             Lanrora.LaunchUtils.Utils.LaunchUtility.AllowSetForegroundWindowToWfcrun32();
             
