@@ -467,7 +467,7 @@ namespace EvriVan
                     $"LaunchId: {launchArgs.BaseLaunchArgs.LaunchId}, Transactionid: {launchArgs.LaunchContext.TransactionId}");
                 // The lambda captures launchArgs and ccmSessionId from this launch, so a relaunch
                 // reuses the same argument object. OnPersistentICA changes that object, setting
-                // TriggerFromPersistentICAHandler.
+                // TriggerFromPersistentICAHandler and pointing it at the new launch box.
                 var handler = new PersistentICAHandler(launchArgs.BaseLaunchArgs.OptResource.RID, launchArgs.ResourceName, (sender, e) =>
                 {
                     OnPersistentICA(sender, e, _launchHelper, launchArgs, ccmSessionId);
